@@ -27,6 +27,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Windows.Markup;
 using Ellipse = System.Windows.Shapes.Ellipse;
+using Obvito.Valsafen.Customer;
 
 namespace Obvito.Portlink.Customer {
   /// <summary>
@@ -326,7 +327,7 @@ namespace Obvito.Portlink.Customer {
     private void Apply(EngineUpdate update) {
       currentUpdate = update;
       if (lastStage != update.Stage) { Log("Engine stage: " + update.Stage); lastStage = update.Stage; }
-      var titles = new Dictionary<EngineStage, string> { { EngineStage.Setup, "Preparing your session" }, { EngineStage.Address, "Setting up your connection" }, { EngineStage.Connecting, "Connecting to technician" }, { EngineStage.SessionOpen, "Connected to technician" }, { EngineStage.WaitingDevice, "Connected · plug in your device" }, { EngineStage.WaitingTechnician, "Waiting for your technician" }, { EngineStage.Servicing, "Your device is being serviced" }, { EngineStage.Finished, "Device service complete" }, { EngineStage.Attention, "Your attention is needed" }, { EngineStage.ConnectionLost, "Technician connection lost" }, { EngineStage.Unavailable, "Checking session status" }, { EngineStage.Ending, "Ending your session" }, { EngineStage.Ended, "Session closed" } };
+      var titles = new Dictionary<EngineStage, string> { { EngineStage.Setup, "Preparing your session" }, { EngineStage.Address, "Setting up your connection" }, { EngineStage.Connecting, "Connecting to technician" }, { EngineStage.SessionOpen, "Connected to technician" }, { EngineStage.WaitingDevice, "Connected · plug in your device" }, { EngineStage.WaitingTechnician, "Waiting for your technician" }, { EngineStage.Servicing, "Your device is being serviced" }, { EngineStage.Finished, "Device service complete" }, { EngineStage.Attention, "Your attention is needed" }, { EngineStage.ConnectionLost, "Technician connection lost" }, { EngineStage.Unavailable, "Checking session status" }, { EngineStage.Ending, "Ending your session" }, { EngineStage.Ended, "Session closed" }, { EngineStage.LaunchingEngine, "Preparing your session" } };
       Find<TextBlock>("SessionTitle").Text = titles[update.Stage]; Find<TextBlock>("SessionMessage").Text = update.Message;
       Find<TextBlock>("Heading").Text = "Your USB session."; Find<TextBlock>("Subheading").Text = update.Stage == EngineStage.Ended ? "You can close PORTLINK or start another session." : "Keep PORTLINK open while your device is being serviced.";
       // For example, Finished counts as connected and shows COMPLETE, ConnectionLost shows

@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Obvito.Valsafen.Customer;
 
 namespace Obvito.Portlink.Customer {
     sealed class EngineBridge : IDisposable {

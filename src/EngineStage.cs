@@ -19,5 +19,6 @@ namespace Obvito.Portlink.Customer
         ConnectionLost,
         Ending,
         Ended,
+        LaunchingEngine,
     }
 }

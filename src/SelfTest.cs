@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using Obvito.Valsafen.Customer;
 
 namespace Obvito.Portlink.Customer
 {
