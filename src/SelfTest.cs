@@ -174,7 +174,7 @@ namespace Obvito.Portlink.Customer
             // Saving again over the same path must replace the stored RootPid; Clear afterwards
             // must delete the file.
             write.RootPid = 124; write.Save(lease);
-            check("Active session journal atomic replacement", SessionLease.Load(lease).RootPid == 124);
+            check("Active session journal atomic replacement", SessionLease.Load(lease)?.RootPid == 124);
             write.Clear(lease);
             check("Closed session journal removed", !System.IO.File.Exists(lease));
             // The working page still shows Finish, yet the 1050 no-communication label must take
