@@ -209,7 +209,7 @@ namespace Obvito.Portlink.Customer {
     /// Header lines, a blank line, then the log entries joined with CRLF. This same text is written
     /// by LogFailure and by SaveDiagnostics.
     /// </summary>
-    private string DiagnosticText() { return "OBVITO PORTLINK Customer 0.3.3 beta" + "\r\n" + "Engine SHA256: 71bffe220455e7bef7fd7b0a5ee18ba46564677a51d5debcf29bcf2225e81b34" + "\r\n" + "Endpoint and user-folder paths are redacted; no USB identifiers are collected.\r\n\r\n" + string.Join("\r\n", diagnostics); }
+    private string DiagnosticText() { return "OBVITO PORTLINK Customer 0.3.3 beta" + "\r\n" + "Engine SHA256: " + EngineBridge.InstallerHash + "\r\n" + "Endpoint and user-folder paths are redacted; no USB identifiers are collected.\r\n\r\n" + string.Join("\r\n", diagnostics); }
     /// <summary>
     /// Builds the failure text and adds the native code for Win32 errors. It then redacts the
     /// engine address and the user profile path, drops an exact repeat, and rewrites the whole

@@ -157,19 +157,19 @@ namespace Obvito.Portlink.Customer {
         /// </summary>
         private string ExtractHelper() {
             Directory.CreateDirectory(root);
-            string path = Path.Combine(root, "updater-31d9e2aaa14ac480c6671d8c9f0faca110cedf2cd696edb88b899af82bb99456.exe");
+            string path = Path.Combine(root, "updater-" + UpdateBuild.Hash + ".exe");
             byte[] bytes;
             using (Stream resource = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.Updater"))
             using (MemoryStream memory = new MemoryStream()) { resource.CopyTo(memory); bytes = memory.ToArray(); }
             using (SHA256 sha = SHA256.Create())
                 if (BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant() !=
-                    "31d9e2aaa14ac480c6671d8c9f0faca110cedf2cd696edb88b899af82bb99456")
+                    UpdateBuild.Hash)
                     throw new InvalidDataException("The embedded updater failed its integrity check.");
             if (File.Exists(path)) {
                 using (SHA256 sha = SHA256.Create())
                 using (FileStream file = File.OpenRead(path))
                     if (BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant() ==
-                        "31d9e2aaa14ac480c6671d8c9f0faca110cedf2cd696edb88b899af82bb99456") return path;
+                        UpdateBuild.Hash) return path;
                 throw new InvalidDataException("The updater file has changed. Remove the damaged file from the updates folder and retry.");
             }
             // Writing to a uniquely named .tmp file and then moving it keeps a partial write from

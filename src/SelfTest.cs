@@ -58,7 +58,7 @@ namespace Obvito.Portlink.Customer
             try
             {
                 check("Original engine embedded unchanged",
-                    EngineBridge.Hash(engine) == "71bffe220455e7bef7fd7b0a5ee18ba46564677a51d5debcf29bcf2225e81b34");
+                    EngineBridge.Hash(engine) == EngineBridge.InstallerHash);
             }
             finally { if (engine != null) engine.Dispose(); }
             // An address page is an Edit with ID 1042 plus button 1 captioned Connect; renaming

@@ -1,5 +1,6 @@
 /*
- * Holds one fixed 64-character hex string as an assembly-internal compile-time constant.
+ * The SHA-256 digest that the embedded update helper (App.Updater) is pinned to; CustomerUpdates
+ * checks the helper against it and names the extracted file after it.
  */
 namespace Obvito.Portlink.Customer
 {
