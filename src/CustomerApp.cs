@@ -426,8 +426,8 @@ namespace Obvito.Portlink.Customer {
     private void ShowPromptSafely(EnginePrompt prompt) { try { ShowPrompt(prompt); } catch (Exception error) { LogFailure("Message display", error); Find<Border>("EnginePromptOverlay").Visibility = Visibility.Collapsed; Overlay("Message could not be displayed", "The session message could not be displayed. Save diagnostics, then return to the session to retry or request Disconnect."); } }
     /// <summary>
     /// Rebuilds the action buttons on every page turn. Most actions are enabled only on the last
-    /// page, while ids 2 and 7 stay enabled on every page, and a disabled choice from the engine
-    /// stays disabled.
+    /// page, while IDCANCEL and IDNO stay enabled on every page, and a disabled choice from the
+    /// engine stays disabled.
     /// </summary>
     private void DrawPromptPage()
     {
@@ -443,7 +443,7 @@ namespace Obvito.Portlink.Customer {
         // The key is captured per button, so a click answers the prompt it was drawn for even if
         // shownPrompt has changed since.
         string key = shownPrompt.Key;
-        Button button = new Button { Content = choice.Label, FontSize = 10, Padding = new Thickness(9, 6, 9, 6), Margin = new Thickness(4, 4, 0, 0), MaxWidth = 185, IsEnabled = choice.Enabled && (promptPage == promptPages.Count - 1 || choice.Id == 2 || choice.Id == 7), ToolTip = choice.Label };
+        Button button = new Button { Content = choice.Label, FontSize = 10, Padding = new Thickness(9, 6, 9, 6), Margin = new Thickness(4, 4, 0, 0), MaxWidth = 185, IsEnabled = choice.Enabled && (promptPage == promptPages.Count - 1 || choice.Id == Native.IDCANCEL || choice.Id == Native.IDNO), ToolTip = choice.Label };
         button.Click += (a, b) => { if (engine != null) engine.Respond(key, choice.Id); Find<Border>("EnginePromptOverlay").Visibility = Visibility.Collapsed; }; actions.Children.Add(button);
       }
     }

@@ -262,8 +262,8 @@ namespace Obvito.Portlink.Customer
         public string ClassName = "", Text = "";
         public int Id;
         /// <summary>
-        /// Any Incomplete control makes EnginePrompt.From replace the body and keep only buttons 2
-        /// and 7.
+        /// Any Incomplete control makes EnginePrompt.From replace the body and keep only the IDCANCEL
+        /// and IDNO buttons.
         /// </summary>
         public bool Visible, Enabled, Incomplete;
         public Int64 Style;
@@ -283,16 +283,16 @@ namespace Obvito.Portlink.Customer
         /// <summary>
         /// Ampersands are stripped so a mnemonic label such as "&amp;Connect" still matches.
         /// </summary>
-        public bool AddressPage { get { var box = Get(1042); var connect = Get(1); return box != null && box.ClassName.Equals("Edit", StringComparison.OrdinalIgnoreCase) && box.Visible && box.Enabled && connect != null && connect.Text.Replace("&", "").Trim() == "Connect"; } }
+        public bool AddressPage { get { var box = Get(1042); var connect = Get(Native.IDOK); return box != null && box.ClassName.Equals("Edit", StringComparison.OrdinalIgnoreCase) && box.Visible && box.Enabled && connect != null && connect.Text.Replace("&", "").Trim() == "Connect"; } }
         /// <summary>
-        /// AddressPage is checked first, which guarantees Get(1) is non-null for the two accesses
-        /// after it.
+        /// AddressPage is checked first, which guarantees Get(Native.IDOK) is non-null for the two
+        /// accesses after it.
         /// </summary>
-        public bool ConnectReady { get { return AddressPage && Get(1).Enabled && Get(1).Visible; } }
+        public bool ConnectReady { get { return AddressPage && Get(Native.IDOK).Enabled && Get(Native.IDOK).Visible; } }
         /// <summary>
         /// A page that also matches Agreement is never treated as the welcome page.
         /// </summary>
-        public bool WelcomePage { get { var title = Get(1001); var body = Get(1002); var next = Get(1); return title != null && body != null && next != null && title.Visible && body.Visible && next.Visible && title.Text.StartsWith("Welcome", StringComparison.OrdinalIgnoreCase) && (body.Text.IndexOf("remote technician", StringComparison.OrdinalIgnoreCase) >= 0 || body.Text.IndexOf("initialization", StringComparison.OrdinalIgnoreCase) >= 0) && !Agreement; } }
+        public bool WelcomePage { get { var title = Get(1001); var body = Get(1002); var next = Get(Native.IDOK); return title != null && body != null && next != null && title.Visible && body.Visible && next.Visible && title.Text.StartsWith("Welcome", StringComparison.OrdinalIgnoreCase) && (body.Text.IndexOf("remote technician", StringComparison.OrdinalIgnoreCase) >= 0 || body.Text.IndexOf("initialization", StringComparison.OrdinalIgnoreCase) >= 0) && !Agreement; } }
         public bool ServicePage { get { return new[] { 1054, 1058, 1059, 1060 }.All(id => Get(id) != null && Get(id).Visible); } }
         public bool ConnectingPage { get { return Get(1057) != null && Get(1057).Visible && Get(1065) != null && Get(1065).Visible; } }
         public bool Agreement { get { return new[] { 1008, 1009, 1007 }.All(id => Get(id) != null && Get(id).Visible); } }
@@ -314,9 +314,9 @@ namespace Obvito.Portlink.Customer
             if (AddressPage) return new EngineUpdate(EngineStage.Address, "Preparing the technician address.");
             if (ServicePage)
             {
-                var next = Get(1);
-                // Finished requires an enabled Finish button while control 2 exists but is hidden.
-                if (next != null && next.Visible && next.Enabled && next.Text.Replace("&", "").Trim() == "Finish" && Get(2) != null && !Get(2).Visible)
+                var next = Get(Native.IDOK);
+                // Finished requires an enabled Finish button while IDCANCEL exists but is hidden.
+                if (next != null && next.Visible && next.Enabled && next.Text.Replace("&", "").Trim() == "Finish" && Get(Native.IDCANCEL) != null && !Get(Native.IDCANCEL).Visible)
                     return new EngineUpdate(EngineStage.Finished, "Service is complete. Unplug your device, then select Finish.");
                 var plug = Get(1054);
                 var watch = Get(1058);
@@ -350,7 +350,7 @@ namespace Obvito.Portlink.Customer
             if (incomplete)
                 prompt.Body = "The component returned more text than can be read safely. End this session and contact your technician; this step has not been accepted.";
             foreach (var button in page.Controls.Where(c => c.ClassName.Equals("Button", StringComparison.OrdinalIgnoreCase) && c.Visible && c.Text.Length > 0))
-                if (!incomplete || button.Id == 2 || button.Id == 7) prompt.Actions.Add(new PromptAction { Id = button.Id, Label = button.Text.Replace("&", "").Trim(), Enabled = button.Enabled });
+                if (!incomplete || button.Id == Native.IDCANCEL || button.Id == Native.IDNO) prompt.Actions.Add(new PromptAction { Id = button.Id, Label = button.Text.Replace("&", "").Trim(), Enabled = button.Enabled });
             // Appended after the button scan, so it appears only when no visible labelled button
             // passed the filter.
             if (prompt.Actions.Count == 0) prompt.Body += "\n\nNo response button is available yet. You can request Disconnect from the session window.";
