@@ -122,7 +122,7 @@ namespace Obvito.Portlink.Customer {
       diagnosticPath = logPath;
       // Every later Find call depends on named elements in this XAML resource. A missing name
       // yields a null element, and Find's cast throws if the element has the wrong type.
-      using(Stream a = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.Window")) window = (Window)XamlReader.Load(a);
+      using(Stream layout = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.Window")) window = (Window)XamlReader.Load(layout);
       // Each of the four grids gets its own orb instance, because a WPF element can have only one
       // parent.
       foreach (var child in new string[]{"BusyBar","PulseView","DisconnectOrb","UpdateProgress"}) Find<Grid>(child).Children.Add(new ConnectingOrb(false));
@@ -137,7 +137,7 @@ namespace Obvito.Portlink.Customer {
       Find<Image>("HeroLogo").Source = logo; Find<Image>("TitleLogo").Source = logo; window.Icon = logo;
       // The brand logo resource is optional. The about logo becomes visible only when the resource
       // exists.
-      using(Stream a = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.BrandLogo")) if (a != null) { BitmapImage b = new BitmapImage(); b.BeginInit(); b.CacheOption = BitmapCacheOption.OnLoad; b.StreamSource = a; b.EndInit(); b.Freeze(); Find<Image>("AboutLogo").Source = b; Find<Image>("AboutLogo").Visibility = Visibility.Visible; }
+      using(Stream brand = Assembly.GetExecutingAssembly().GetManifestResourceStream("App.BrandLogo")) if (brand != null) { BitmapImage brandLogo = new BitmapImage(); brandLogo.BeginInit(); brandLogo.CacheOption = BitmapCacheOption.OnLoad; brandLogo.StreamSource = brand; brandLogo.EndInit(); brandLogo.Freeze(); Find<Image>("AboutLogo").Source = brandLogo; Find<Image>("AboutLogo").Visibility = Visibility.Visible; }
       // Presses that start on a title-bar button are skipped so they do not turn into a drag.
       // DragMove throws InvalidOperationException when the left button is no longer down, and that
       // case is ignored.

@@ -144,9 +144,9 @@ namespace Obvito.Portlink.Customer {
                         if(Native.Click(modal,requestedPromptAction)) {
                             if(requestedPromptAction==1000){filled=false;clicked=false;}
                             if(ending&&action!=null) {
-                                string l=action.Label.ToLowerInvariant();
-                                if(l=="no"||l=="cancel") {ending=false;endConfirmed=false;}
-                                else if(l=="yes"||l=="ok"||l=="finish") endConfirmed=true;
+                                string label=action.Label.ToLowerInvariant();
+                                if(label=="no"||label=="cancel") {ending=false;endConfirmed=false;}
+                                else if(label=="yes"||label=="ok"||label=="finish") endConfirmed=true;
                             }
                         }
                     }

@@ -194,17 +194,17 @@ namespace Obvito.Portlink.Customer
         }
         static void DrawSphere(DrawingContext dc, Point center, double size, double seconds)
         {
-            // yaw and roll are the sine and cosine of one angle growing at 0.72 rad/s, so the next
-            // lines rotate each point about the vertical axis, with depth as the rotated Z used
-            // for tilt and shading.
-            double yaw = Math.Sin(seconds * 0.72);
-            double roll = Math.Cos(seconds * 0.72);
+            // sine and cosine are of one angle growing at 0.72 rad/s, so the next lines rotate
+            // each point about the vertical axis, with depth as the rotated Z used for tilt and
+            // shading.
+            double sine = Math.Sin(seconds * 0.72);
+            double cosine = Math.Cos(seconds * 0.72);
             double radius = size * 0.38;
             for (int i = 0; i < Dots.Length; i++)
             {
                 Point3D o = Dots[i];
-                double depth = o.X * yaw + o.Z * roll;
-                double x = center.X + (o.X * roll - o.Z * yaw) * radius;
+                double depth = o.X * sine + o.Z * cosine;
+                double x = center.X + (o.X * cosine - o.Z * sine) * radius;
                 double y = center.Y + (o.Y * 0.94 + depth * 0.34) * radius;
                 double ripple = 0.5 + 0.5 * Math.Sin(i * 1.82 - seconds * 2.6);
                 // level spans 0.16 to 0.96: at depth 1 and full ripple it is 0.96, brush index
